@@ -56,6 +56,17 @@ namespace ZipFileContainerTests
         }
 
         [Fact]
+        public void ReadingANumberMatchesOnlyThatItem()
+        {
+            new ZipFileContainer().WriteZipFileContainer(_Path, new Dictionary<string, string>
+            {
+                { "0", "tax" }, { "20", "po twenty" }, { "2", "po two" }
+            });
+
+            Assert.Equal("po two", Read("2")["2"]);
+        }
+
+        [Fact]
         public void ManifestNamesEachItemAfterWriteAndRead()
         {
             var writer = new ZipFileContainer();
