@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
-using System.Text;
 using System.Xml.Linq;
 using Intuit.Application.ProSeries.ZipFileContainerAPI;
 using Intuit.Application.ProSeries.ZipFileContainerAPI.HelperClasses;
@@ -122,7 +121,7 @@ namespace ZipFileContainerTests
                 var document = manifest.Descendants().First(x => x.Name.LocalName == "document");
                 document.AddAfterSelf(new XElement(document));
                 string tampered = Path.Combine(_Directory, "manifest.xml");
-                ZipFileContainerUtils.EncryptTextToFile(new MemoryStream(Encoding.UTF8.GetBytes(manifest.ToString())), tampered, key, iv);
+                ZipFileContainerUtils.EncryptTextToFile(ZipFileContainerUtils.StringToMemoryStream(manifest.ToString()), tampered, key, iv);
                 entry.Delete();
                 zip.CreateEntryFromFile(tampered, "manifest.xml");
             }
