@@ -237,7 +237,7 @@ namespace Intuit.Application.ProSeries.ZipFileContainerAPI
 
                 var entityTypeToFind = ZipFileContainerUtils.GetEntityTypeString(itemId);
 
-                Document documentItem = manifest.Documents.FirstOrDefault(x => x.EntityType.ToLower().EndsWith(entityTypeToFind));
+                Document documentItem = manifest.Documents.FirstOrDefault(x => x.EntityType.ToLower().EndsWith(entityTypeToFind.ToLower()));
 
                 if (documentItem != null)
                 {

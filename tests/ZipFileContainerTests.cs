@@ -55,14 +55,15 @@ namespace ZipFileContainerTests
         }
 
         [Fact]
-        public void ReadingANumberMatchesOnlyThatItem()
+        public void ReadingAnIdMatchesOnlyThatItem()
         {
             new ZipFileContainer().WriteZipFileContainer(_Path, new Dictionary<string, string>
             {
-                { "0", "tax" }, { "20", "po twenty" }, { "2", "po two" }
+                { "0", "tax" }, { "20", "po twenty" }, { "2", "po two" }, { "Notes", "notes" }
             });
 
             Assert.Equal("po two", Read("2")["2"]);
+            Assert.Equal("notes", Read("Notes")["Notes"]);
         }
 
         [Fact]
