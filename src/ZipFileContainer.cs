@@ -65,7 +65,10 @@ namespace Intuit.Application.ProSeries.ZipFileContainerAPI
                     // Create memory stream
                     using (var msManifest = new MemoryStream())
                     {
-                        manifestEntry.Open().CopyTo(msManifest);
+                        using (var manifestEntryStream = manifestEntry.Open())
+                        {
+                            manifestEntryStream.CopyTo(msManifest);
+                        }
                         msManifest.Position = 0;
 
                         // Open manifest and pull out manifest file documents
@@ -92,7 +95,10 @@ namespace Intuit.Application.ProSeries.ZipFileContainerAPI
                         using (var msDocument = new MemoryStream())
                         {
 
-                            containerEntry.Open().CopyTo(msDocument);
+                            using (var containerEntryStream = containerEntry.Open())
+                            {
+                                containerEntryStream.CopyTo(msDocument);
+                            }
 
                             msDocument.Position = 0;
 
@@ -105,8 +111,8 @@ namespace Intuit.Application.ProSeries.ZipFileContainerAPI
             }
             catch (AggregateException e)
             {
-                ExceptionDispatchInfo.Capture(e.InnerException).Throw();
                 logger.LogException(e);
+                ExceptionDispatchInfo.Capture(e.InnerException).Throw();
             }
             catch (Exception e)
             {
