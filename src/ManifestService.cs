@@ -5,14 +5,10 @@ using System.IO;
 using System.Linq;
 using System.Xml;
 using System.Xml.Serialization;
-using System.Collections.Concurrent;
 using Intuit.Applications.ProSeries.Utils.Encryption;
 using Intuit.Applications.ProSeries.Utils.Compression;
 using Intuit.Application.ProSeries.ZipFileContainerAPI.Objects;
 using Intuit.Application.ProSeries.ZipFileContainerAPI.HelperClasses;
-using System.Collections.Generic;
-using Intuit.Applications.ProSeries.Utils.Compression;
-using Intuit.Applications.ProSeries.Utils.Encryption;
 using Attribute = Intuit.Application.ProSeries.ZipFileContainerAPI.Objects.Attribute;
 
 

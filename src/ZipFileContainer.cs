@@ -6,7 +6,6 @@ using System.IO.Compression;
 using System.Threading.Tasks;
 using System.Linq;
 using System.Runtime.ExceptionServices;
-using System.Collections.Concurrent;
 using Intuit.Applications.ProSeries.Utils.Encryption;
 using Intuit.Application.ProSeries.ZipFileContainerAPI.Interfaces;
 using Intuit.Application.ProSeries.ZipFileContainerAPI.Objects;
