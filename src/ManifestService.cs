@@ -75,7 +75,7 @@ namespace Intuit.Application.ProSeries.ZipFileContainerAPI
 
         public void ExtractKeyAndIV(string itemId, out string key, out string iv)
         {
-            if (itemId.Equals("Manifest"))
+            if (itemId.Equals(ZipFileContainerUtils.kManifestItemId))
             {
                 key = kManifestAesEncryptionKey;
                 iv = kManifestAesEncryptionIV;
@@ -89,7 +89,7 @@ namespace Intuit.Application.ProSeries.ZipFileContainerAPI
 
         public void ExtractKeyAndIVForDocuments(out string key, out string iv)
         {
-            this.ExtractKeyAndIV("0", out key, out iv);
+            this.ExtractKeyAndIV(ZipFileContainerUtils.kTaxMLItemId, out key, out iv);
         }
 
 
