@@ -123,10 +123,10 @@ namespace Intuit.Application.ProSeries.ZipFileContainerAPI
         private MemoryStream SerializeManifestObject(Manifest manifestObject)
         {
             var xmlSerializer = new XmlSerializer(manifestObject.GetType());
-            XmlTextWriter xTattler = new XmlTextWriter(new MemoryStream(), null);
-            xTattler.Formatting = Formatting.Indented;
-            xmlSerializer.Serialize(xTattler, manifestObject, _Namespaces);
-            MemoryStream memStream = (MemoryStream)xTattler.BaseStream;
+            XmlTextWriter xmlTextWriter = new XmlTextWriter(new MemoryStream(), null);
+            xmlTextWriter.Formatting = Formatting.Indented;
+            xmlSerializer.Serialize(xmlTextWriter, manifestObject, _Namespaces);
+            MemoryStream memStream = (MemoryStream)xmlTextWriter.BaseStream;
 			memStream.Position = 0;
             return memStream;
         }

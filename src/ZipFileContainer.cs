@@ -276,14 +276,14 @@ namespace Intuit.Application.ProSeries.ZipFileContainerAPI
             try
             {
                 var newFileName = ZipFileContainerUtils.GenerateGUID();
-                string encrptedFilePath = Path.Combine(containerDirectoryPath, newFileName);
+                string encryptedFilePath = Path.Combine(containerDirectoryPath, newFileName);
 
                 string key, iv;
                 _ManifestService.ExtractKeyAndIV(itemId, out key, out iv);
 
                 using (var compressedStream = GZipCompression.Compress(ZipFileContainerUtils.StringToMemoryStream(data)))
                 {
-                    ZipFileContainerUtils.EncryptTextToFile(compressedStream, encrptedFilePath, key, iv);
+                    ZipFileContainerUtils.EncryptTextToFile(compressedStream, encryptedFilePath, key, iv);
                 }
 
                 // Replace or add the new manifest information
@@ -296,7 +296,7 @@ namespace Intuit.Application.ProSeries.ZipFileContainerAPI
                     _NewManifestContent[itemId] = newFileName;
                 }
 
-                return encrptedFilePath;
+                return encryptedFilePath;
             }
             catch (Exception)
             {
