@@ -220,8 +220,7 @@ namespace Intuit.Application.ProSeries.ZipFileContainerAPI
 
         private string ExtractPOFileName(Document doc)
         {
-            var split = doc.EntityType.Split('/');
-            return split.Last();
+            return doc.EntityType.Split('/').Last();
         }
 
 

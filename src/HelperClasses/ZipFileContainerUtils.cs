@@ -36,8 +36,7 @@ namespace Intuit.Application.ProSeries.ZipFileContainerAPI.HelperClasses
             try
             {
                 var cryptoUtil = new CryptoUtil(kEncryptionCount);
-                MemoryStream decryptedMemStream = cryptoUtil.DecryptStream(encryptedMemStream, key, iv);
-                return decryptedMemStream;
+                return cryptoUtil.DecryptStream(encryptedMemStream, key, iv);
             }
             catch (Exception e)
             {
@@ -120,16 +119,13 @@ namespace Intuit.Application.ProSeries.ZipFileContainerAPI.HelperClasses
 
         public static string MemoryStreamToString(MemoryStream ms)
         {
-            byte[] rawBytes = ms.ToArray();
-            var rawString = Encoding.UTF8.GetString(rawBytes);
-            return rawString;
+            return Encoding.UTF8.GetString(ms.ToArray());
         }
 
 
         public static MemoryStream StringToMemoryStream(string rawString)
         {
-            var ms = new MemoryStream(Encoding.UTF8.GetBytes(rawString));
-            return ms;
+            return new MemoryStream(Encoding.UTF8.GetBytes(rawString));
         }
     }
 }
